@@ -1,0 +1,147 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.Routing.Template;
+
+namespace Dalrazo.ComunesApi.Middlewares
+{
+    /// <summary>
+    /// Elige automáticamente entre controladores de estandar o a medida
+    /// </summary>
+    public class MiddlewareEstandarOAMedida
+    {
+        private readonly EndpointDataSource _endpointDataSource;
+        private readonly RequestDelegate _next;
+
+        public MiddlewareEstandarOAMedida(RequestDelegate next, EndpointDataSource endpointDataSource)
+        {
+            _endpointDataSource = endpointDataSource;
+            _next = next;
+        }
+
+        public async Task InvokeAsync(HttpContext httpContext)
+        {
+            string v_path = httpContext.Request.Path;
+
+            if (PrimerTerminoDePathEs(v_path, "STD"))
+            {
+                //Si es de estandar, pero no existe, se prueba a medida
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
+                if (v_endpoint == null)
+                {
+                    string v_pathCambiado = QuitarPrimerTermino(v_path);
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    httpContext.SetEndpoint(v_endpoint);
+                }
+            }
+            else if (PrimerTerminoDePathEs(v_path, "CUS"))
+            {
+                //Si es a medida, pero no existe, se prueba estandar
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
+                if (v_endpoint == null)
+                {
+                    string v_pathCambiado = QuitarPrimerTermino(v_path);
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    httpContext.SetEndpoint(v_endpoint);
+                }
+            }
+            else
+            {
+                string v_pathCambiado = AñadirPrimerTermino(v_path, "CUS");
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                if (v_endpoint != null)
+                {
+                    httpContext.SetEndpoint(v_endpoint);
+                }
+                else
+                {
+                    v_pathCambiado = AñadirPrimerTermino(v_path, "STD");
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    if (v_endpoint != null)
+                    {
+                        httpContext.SetEndpoint(v_endpoint);
+                    }
+                }
+            }
+
+            await _next(httpContext);
+        }
+
+        /// <summary>
+        /// Comprueba si el primer termino del path es igual a p_termino
+        /// </summary>
+        /// <param name="p_path">Path a comprobar</param>
+        /// <param name="p_termino">Termino a comprobar</param>
+        /// <param name="p_ignoreCase">Ignora mayusculas y mayusculas</param>
+        /// <returns>true si el primer termino es igual a p_termino, en caso contrario false</returns>
+        private bool PrimerTerminoDePathEs(string p_path, string p_termino, bool p_ignoreCase = true)
+        {
+            var v_path = p_ignoreCase ? p_path.ToLower() : p_path;
+            var v_termino = p_ignoreCase ? p_termino.ToLower() : p_termino;
+
+            var v_subpaths = v_path.Split("/");
+            if (v_subpaths.Length > 1)
+            {
+                return v_subpaths[1].Equals(v_termino);
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Añade un termino al path en la posicion 1
+        /// </summary>
+        /// <param name="p_path">Path</param>
+        /// <param name="p_termino">Termino a añadir</param>
+        /// <returns>El path después de añadirle</returns>
+        private string AñadirPrimerTermino(string p_path, string p_termino)
+        {
+            var v_subpaths = p_path.Split("/");
+
+            if (v_subpaths.Length > 1)
+            {
+                v_subpaths = v_subpaths.Take(1)
+                    .Concat(new[] { p_termino })
+                    .Concat(v_subpaths.TakeLast(v_subpaths.Length - 1)).ToArray();
+            }
+
+            return string.Join("/", v_subpaths);
+        }
+
+        /// <summary>
+        /// Quita el primer termino del path
+        /// </summary>
+        /// <param name="p_path">Path</param>
+        /// <returns>Path después de quitar el primer termino</returns>
+        private string QuitarPrimerTermino(string p_path)
+        {
+            var v_subpaths = p_path.Split("/");
+
+            if (v_subpaths.Length > 1)
+            {
+                v_subpaths = v_subpaths.Take(1)
+                    .Concat(v_subpaths.TakeLast(v_subpaths.Length - 2)).ToArray();
+            }
+
+            return string.Join("/", v_subpaths);
+        }
+
+        /// <summary>
+        /// Obtiene el endpoint asociado a un path
+        /// </summary>
+        /// <param name="p_path">Path</param>
+        /// <returns>RouteEndpoint con la coincidencia de ruta</returns>
+        private RouteEndpoint ObtenerEndpoint(string p_path)
+        {
+            RouteValueDictionary v_valoresDeRuta = new();
+            return _endpointDataSource?
+                .Endpoints.Cast<RouteEndpoint>()
+                .Where(e =>
+                    new TemplateMatcher(TemplateParser.Parse(e.RoutePattern.RawText), new RouteValueDictionary())
+                        .TryMatch(p_path, v_valoresDeRuta))
+                .OrderBy(c => c.Order)
+                .FirstOrDefault();
+        }
+    }
+}
