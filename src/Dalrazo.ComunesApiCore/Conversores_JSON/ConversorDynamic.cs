@@ -168,8 +168,8 @@ namespace Dalrazo.ComunesApi.Conversores
                         DateTime valorFecha = val;
                         ((JsonConverter<DateTime>)p_opciones.GetConverter(typeof(DateTime))).Write(p_escritor, valorFecha, p_opciones);
                         break;
-                    case IEnumerable<Object> val:
-                        IEnumerable<Object> lista = val;
+                    case System.Collections.IEnumerable val when val is not ExpandoObject:
+                        System.Collections.IEnumerable lista = val;
                         var tipoLista = lista.GetType();
                         if (tipoLista.IsGenericType && tipoLista.GetGenericTypeDefinition() == typeof(Dictionary<,>))
                         {

@@ -19,7 +19,7 @@ namespace Dalrazo.ComunesApi.Configuracion
 			p_servicios.AddDbContext<TContexto>((p_proveedorServicios, p_opciones) =>
 			{
 				var v_conexion = p_proveedorServicios.GetRequiredService<IDbConnection>();
-				p_opciones.UseOracle((DbConnection)v_conexion, options => options.UseOracleSQLCompatibility("11"));
+				p_opciones.UseOracle((DbConnection)v_conexion, options => options.UseOracleSQLCompatibility(OracleSQLCompatibility.DatabaseVersion19));
 			}, Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped, Microsoft.Extensions.DependencyInjection.ServiceLifetime.Scoped);
 
 			p_servicios.AddScoped(s => (DbContext)s.GetRequiredService<TContexto>());

@@ -156,7 +156,7 @@ namespace Dalrazo.ComunesApi.Servicios {
           if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
           {
             p_tarea = v_servicioDeEstadoDeTareas.Actualiza<D, R>(p_tarea.Cod, p_tarea.Descripcion,
-              p_tarea.Datos, EstadoDeTarea.Pendiente, p_tarea.Fecha_inicio, default, (v_ex as TareaInterrumpidaException<R>)?.ResultadoParcial, null);
+              p_tarea.Datos, EstadoDeTarea.Pendiente, p_tarea.Fecha_inicio, default, v_ex is TareaInterrumpidaException<R> v_exParcial ? v_exParcial.ResultadoParcial : default, null);
           }
 
           throw;
@@ -170,7 +170,7 @@ namespace Dalrazo.ComunesApi.Servicios {
           {
             p_tarea = v_servicioDeEstadoDeTareas.Actualiza<D, R>(p_tarea.Cod, p_tarea.Descripcion, p_tarea.Datos,
               EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow,
-              (v_ex as TareaFallidaException<R>)?.ResultadoParcial,
+              v_ex is TareaFallidaException<R> v_exParcial ? v_exParcial.ResultadoParcial : default,
               new ErrorDeTarea() { Mensaje = v_ex.Message, Codigo = v_ex.CodigoDeError, Detalle = v_ex.StackTrace });
           }
 

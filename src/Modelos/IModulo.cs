@@ -1,0 +1,7 @@
+namespace Dalrazo.ComunesApi.Modelos
+{
+    /// <summary>Dalrazo.Api: Módulo del API que se exporta en el contenedor de módulos</summary>
+    public interface IModulo
+    {
+    }
+}
