@@ -30,9 +30,9 @@ namespace Dalrazo.ComunesApi.Middlewares
                 RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
                 if (v_endpoint == null)
                 {
-                    string v_pathCambiado = QuitarPrimerTermino(v_path);
+                    string v_pathCambiado = AñadirPrimerTermino(QuitarPrimerTermino(v_path), "CUS");
                     v_endpoint = ObtenerEndpoint(v_pathCambiado);
-                    httpContext.SetEndpoint(v_endpoint);
+                    EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                 }
             }
             else if (PrimerTerminoDePathEs(v_path, "CUS"))
@@ -41,9 +41,9 @@ namespace Dalrazo.ComunesApi.Middlewares
                 RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
                 if (v_endpoint == null)
                 {
-                    string v_pathCambiado = QuitarPrimerTermino(v_path);
+                    string v_pathCambiado = AñadirPrimerTermino(QuitarPrimerTermino(v_path), "STD");
                     v_endpoint = ObtenerEndpoint(v_pathCambiado);
-                    httpContext.SetEndpoint(v_endpoint);
+                    EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                 }
             }
             else
@@ -52,7 +52,7 @@ namespace Dalrazo.ComunesApi.Middlewares
                 RouteEndpoint v_endpoint = ObtenerEndpoint(v_pathCambiado);
                 if (v_endpoint != null)
                 {
-                    httpContext.SetEndpoint(v_endpoint);
+                    EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                 }
                 else
                 {
@@ -60,7 +60,7 @@ namespace Dalrazo.ComunesApi.Middlewares
                     v_endpoint = ObtenerEndpoint(v_pathCambiado);
                     if (v_endpoint != null)
                     {
-                        httpContext.SetEndpoint(v_endpoint);
+                        EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                     }
                 }
             }
@@ -125,6 +125,20 @@ namespace Dalrazo.ComunesApi.Middlewares
             }
 
             return string.Join("/", v_subpaths);
+        }
+
+        /// <summary>
+        /// Establece el endpoint elegido, con los valores de ruta que toma del path
+        /// </summary>
+        /// <param name="p_contexto">Contexto de la petición</param>
+        /// <param name="p_endpoint">Endpoint elegido, o null</param>
+        /// <param name="p_path">Path con el que se eligió</param>
+        private static void EstableceEndpoint(HttpContext p_contexto, RouteEndpoint p_endpoint, string p_path)
+        {
+            p_contexto.SetEndpoint(p_endpoint);
+            if (p_endpoint != null)
+                new TemplateMatcher(TemplateParser.Parse(p_endpoint.RoutePattern.RawText), new RouteValueDictionary(p_endpoint.RoutePattern.Defaults))
+                    .TryMatch(p_path, p_contexto.Request.RouteValues);
         }
 
         /// <summary>

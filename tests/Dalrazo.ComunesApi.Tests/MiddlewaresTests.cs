@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
 
@@ -60,6 +61,35 @@ namespace Dalrazo.ComunesApi.Tests
             using IHost v_servidor = ServidorQueLanza(new InvalidOperationException("otra"));
 
             await Assert.ThrowsAsync<InvalidOperationException>(() => v_servidor.GetTestClient().GetAsync("/"));
+        }
+
+        [Theory]
+        [InlineData("/solo-estandar", "estandar")]
+        [InlineData("/CUS/solo-estandar", "estandar")]
+        [InlineData("/STD/solo-a-medida", "a medida")]
+        [InlineData("/ambos", "a medida ambos")]
+        [InlineData("/STD/ambos", "estandar ambos")]
+        [InlineData("/recurso/5", "a medida 5")]
+        [InlineData("/nada", "404")]
+        public async Task SinPrefijoSeBuscaAMedidaYLuegoEstandarYCadaUnoCaeEnElOtro(string p_ruta, string p_esperado)
+        {
+            using IHost v_servidor = Servidor.Crea(s => s.AddRouting(), p_app =>
+            {
+                p_app.ConfiguraMiddlewareEstandarOAMedida();
+                p_app.UseRouting();
+                p_app.UseEndpoints(e =>
+                {
+                    e.MapGet("STD/solo-estandar", () => "estandar");
+                    e.MapGet("CUS/solo-a-medida", () => "a medida");
+                    e.MapGet("STD/ambos", () => "estandar ambos");
+                    e.MapGet("CUS/ambos", () => "a medida ambos");
+                    e.MapGet("CUS/recurso/{cod}", (string cod) => "a medida " + cod);
+                });
+            });
+
+            HttpResponseMessage v_respuesta = await v_servidor.GetTestClient().GetAsync(p_ruta);
+
+            Assert.Equal(p_esperado, v_respuesta.StatusCode == HttpStatusCode.NotFound ? "404" : await v_respuesta.Content.ReadAsStringAsync());
         }
 
         [Fact]

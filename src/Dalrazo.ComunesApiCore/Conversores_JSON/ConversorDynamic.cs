@@ -130,7 +130,7 @@ namespace Dalrazo.ComunesApi.Conversores
                 {
                     case Enum val:
                         Enum valorEnum = val;
-                        ((JsonConverter<Enum>)p_opciones.GetConverter(typeof(Enum))).Write(p_escritor, valorEnum, p_opciones);
+                        JsonSerializer.Serialize(p_escritor, valorEnum, valorEnum.GetType(), p_opciones);
                         break;
                     case bool val:
                         bool valorBool = val;
