@@ -72,7 +72,7 @@ namespace Dalrazo.ComunesApi.Tests
             return v_comando.ExecuteScalar();
         }
 
-        /// <summary>Los servicios de un back end sobre estas bases de datos; las credenciales, las que se pidan.</summary>
+        /// <summary>Los servicios de un back end sobre estas bases de datos, con los constructores Oracle y SQLite; las credenciales, las que se pidan.</summary>
         public IServiceCollection Servicios<TProveedor>(Action<OpcionesProveedorConexion> p_credenciales, string p_uid = "pepe/secreto@BD1")
             where TProveedor : class, IProveedorDeConexion
         {
@@ -85,7 +85,9 @@ namespace Dalrazo.ComunesApi.Tests
             v_servicios.Configure<OpcionesDeCredencialesBDImpersonadas>(o => o.Uid = p_uid);
             v_servicios.Configure<OpcionesDeSid>(o => { o.LlaveSid = Llave; o.DuracionSid = 10; });
             v_servicios.Configure<OpcionesDeJwt>(o => { o.Emisor = "pruebas"; o.Llave = Llave; o.TiempoDeVidaDelTokenDeAcceso = TimeSpan.FromMinutes(5); });
-            v_servicios.IncluyeProveedorDeConexion<TProveedor>(o => p_credenciales(o.UsaCadenaConexion<ConstructorDeCadenaConexionSqlite>().UsaConexion<ConstructorDeConexionSqlite>()));
+            v_servicios.IncluyeProveedorDeConexion<TProveedor>(o => p_credenciales(o
+                .UsaCadenaConexion<ConstructorDeCadenaConexionOracleManagedDA>().UsaConexion<ConstructorDeConexionOracleManagedDA>()
+                .UsaCadenaConexion<ConstructorDeCadenaConexionSqlite>().UsaConexion<ConstructorDeConexionSqlite>()));
             v_servicios.AddScoped<IUnidadDeTrabajo, UnidadDeTrabajo>();
             v_servicios.AddScoped<ProveedorDeUrlsSpyApi>();
             v_servicios.AddScoped<IServicioDeEstadoDeTareas, ServicioDeEstadoDeTareasSpyApi>();
