@@ -46,8 +46,9 @@ namespace Dalrazo.ComunesApi.Tests
             servidorDeTareas = Dalrazo.ServidorDeTareas.Program.Crea(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" });
             servidorDeTareas.Use(async (p_contexto, p_siguiente) =>
             {
-                Llamadas.Enqueue(new Llamada(p_contexto.Request.Method, p_contexto.Request.Path, p_contexto.Request.Headers.Authorization, await new StreamReader(p_contexto.Request.Body).ReadToEndAsync()));
-                p_contexto.Request.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Llamadas.Last().Cuerpo));
+                string v_cuerpo = await new StreamReader(p_contexto.Request.Body).ReadToEndAsync();
+                Llamadas.Enqueue(new Llamada(p_contexto.Request.Method, p_contexto.Request.Path, p_contexto.Request.Headers.Authorization, v_cuerpo));
+                p_contexto.Request.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(v_cuerpo));
                 await p_siguiente();
             });
             await servidorDeTareas.StartAsync();
