@@ -23,7 +23,7 @@ namespace Dalrazo.ComunesApi.Configuracion
             {
                 p_opcionesDeSwaggerGen.UseOneOfForPolymorphism();
 
-                ServiceProvider v_servicios = p_servicios.BuildServiceProvider();
+                using ServiceProvider v_servicios = p_servicios.BuildServiceProvider();
                 InformacionDelApi v_informacionDelApi = v_servicios.GetRequiredService<InformacionDelApi>();
                 IApiVersionDescriptionProvider v_proveedorDeVersion = v_servicios.GetRequiredService<IApiVersionDescriptionProvider>();
 
@@ -107,7 +107,7 @@ namespace Dalrazo.ComunesApi.Configuracion
                     {
                         if (!p_peticionHttp.Headers.ContainsKey("X-Forwarded-Host")) return;
 
-                        string v_esquema = $"{p_peticionHttp.Headers["X-Forwarded-Proto"]}://";
+                        string v_esquema = $"{(p_peticionHttp.Headers.ContainsKey("X-Forwarded-Proto") ? p_peticionHttp.Headers["X-Forwarded-Proto"] : p_peticionHttp.Scheme)}://";
                         string v_host = $"{p_peticionHttp.Headers["X-Forwarded-Host"]}/";
                         string v_prefijo = $"{p_peticionHttp.Headers["X-Forwarded-Prefix"]}";
 

@@ -27,29 +27,29 @@ namespace Dalrazo.ComunesApi.Middlewares
             if (PrimerTerminoDePathEs(v_path, "STD"))
             {
                 //Si es de estandar, pero no existe, se prueba a medida
-                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path, httpContext.Request.Method);
                 if (v_endpoint == null)
                 {
                     string v_pathCambiado = AñadirPrimerTermino(QuitarPrimerTermino(v_path), "CUS");
-                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado, httpContext.Request.Method);
                     EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                 }
             }
             else if (PrimerTerminoDePathEs(v_path, "CUS"))
             {
                 //Si es a medida, pero no existe, se prueba estandar
-                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path);
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_path, httpContext.Request.Method);
                 if (v_endpoint == null)
                 {
                     string v_pathCambiado = AñadirPrimerTermino(QuitarPrimerTermino(v_path), "STD");
-                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado, httpContext.Request.Method);
                     EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
                 }
             }
             else
             {
                 string v_pathCambiado = AñadirPrimerTermino(v_path, "CUS");
-                RouteEndpoint v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                RouteEndpoint v_endpoint = ObtenerEndpoint(v_pathCambiado, httpContext.Request.Method);
                 if (v_endpoint != null)
                 {
                     EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
@@ -57,7 +57,7 @@ namespace Dalrazo.ComunesApi.Middlewares
                 else
                 {
                     v_pathCambiado = AñadirPrimerTermino(v_path, "STD");
-                    v_endpoint = ObtenerEndpoint(v_pathCambiado);
+                    v_endpoint = ObtenerEndpoint(v_pathCambiado, httpContext.Request.Method);
                     if (v_endpoint != null)
                     {
                         EstableceEndpoint(httpContext, v_endpoint, v_pathCambiado);
@@ -145,16 +145,20 @@ namespace Dalrazo.ComunesApi.Middlewares
         /// Obtiene el endpoint asociado a un path
         /// </summary>
         /// <param name="p_path">Path</param>
+        /// <param name="p_metodo">Método HTTP de la petición</param>
         /// <returns>RouteEndpoint con la coincidencia de ruta</returns>
-        private RouteEndpoint ObtenerEndpoint(string p_path)
+        private RouteEndpoint ObtenerEndpoint(string p_path, string p_metodo)
         {
             RouteValueDictionary v_valoresDeRuta = new();
             return _endpointDataSource?
                 .Endpoints.Cast<RouteEndpoint>()
                 .Where(e =>
                     new TemplateMatcher(TemplateParser.Parse(e.RoutePattern.RawText), new RouteValueDictionary())
-                        .TryMatch(p_path, v_valoresDeRuta))
+                        .TryMatch(p_path, v_valoresDeRuta)
+                    && (e.Metadata.GetMetadata<IHttpMethodMetadata>() is not IHttpMethodMetadata v_metodos || v_metodos.HttpMethods.Count == 0
+                        || v_metodos.HttpMethods.Contains(p_metodo, StringComparer.OrdinalIgnoreCase)))
                 .OrderBy(c => c.Order)
+                .ThenBy(c => RoutePrecedence.ComputeInbound(TemplateParser.Parse(c.RoutePattern.RawText)))
                 .FirstOrDefault();
         }
     }

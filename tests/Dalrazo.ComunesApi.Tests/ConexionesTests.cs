@@ -112,7 +112,10 @@ namespace Dalrazo.ComunesApi.Tests
             if (p_error == null)
                 Assert.Equal(ConnectionState.Open, v_ambito.ServiceProvider.GetRequiredService<IDbConnection>().State);
             else
+            {
                 Assert.Equal(p_error, Assert.Throws<UnauthorizedAccessException>(() => v_ambito.ServiceProvider.GetRequiredService<IDbConnection>()).Message);
+                Assert.Equal(ConnectionState.Closed, ConstructorDeConexionSqlite.Ultima.State);
+            }
         }
 
         [Fact]

@@ -26,7 +26,9 @@ namespace Dalrazo.ComunesApi.Tests
     [Controlador("Sqlite")]
     public class ConstructorDeConexionSqlite : IConstructorDeConexion
     {
-        public IDbConnection CreaConexion(string p_cadenaConexion) => new SqliteConnection(p_cadenaConexion);
+        /// <summary>La última conexión creada en este hilo.</summary>
+        [ThreadStatic] public static IDbConnection Ultima;
+        public IDbConnection CreaConexion(string p_cadenaConexion) => Ultima = new SqliteConnection(p_cadenaConexion);
     }
 
     public record Llamada(string Metodo, string Ruta, string Autorizacion, string Cuerpo);

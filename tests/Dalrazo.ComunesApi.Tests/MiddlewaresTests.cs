@@ -70,6 +70,7 @@ namespace Dalrazo.ComunesApi.Tests
         [InlineData("/ambos", "a medida ambos")]
         [InlineData("/STD/ambos", "estandar ambos")]
         [InlineData("/recurso/5", "a medida 5")]
+        [InlineData("/recurso/nuevo", "nuevo literal")]
         [InlineData("/nada", "404")]
         public async Task SinPrefijoSeBuscaAMedidaYLuegoEstandarYCadaUnoCaeEnElOtro(string p_ruta, string p_esperado)
         {
@@ -81,9 +82,11 @@ namespace Dalrazo.ComunesApi.Tests
                 {
                     e.MapGet("STD/solo-estandar", () => "estandar");
                     e.MapGet("CUS/solo-a-medida", () => "a medida");
+                    e.MapPost("CUS/ambos", () => "a medida post");
                     e.MapGet("STD/ambos", () => "estandar ambos");
                     e.MapGet("CUS/ambos", () => "a medida ambos");
                     e.MapGet("CUS/recurso/{cod}", (string cod) => "a medida " + cod);
+                    e.MapGet("CUS/recurso/nuevo", () => "nuevo literal");
                 });
             });
 

@@ -1,6 +1,8 @@
 using System.Composition.Hosting;
 using System.Data;
 using System.Dynamic;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Dalrazo.ComunesApi.Configuracion;
 using Dalrazo.ComunesApi.Conversores;
@@ -45,9 +47,23 @@ namespace Dalrazo.ComunesApi.Tests
 
     public class ServiciosTests
     {
+        /// <summary>Un ensamblado cargado cuyo tipo deriva de otro de un ensamblado que no está.</summary>
+        private static readonly Lazy<Assembly> EnsambladoRoto = new(() =>
+        {
+            PersistedAssemblyBuilder v_ausente = new PersistedAssemblyBuilder(new AssemblyName("Ausente"), typeof(object).Assembly);
+            TypeBuilder v_base = v_ausente.DefineDynamicModule("Ausente").DefineType("Ausente.Base", TypeAttributes.Public);
+            v_base.CreateType();
+            PersistedAssemblyBuilder v_roto = new PersistedAssemblyBuilder(new AssemblyName("Roto"), typeof(object).Assembly);
+            v_roto.DefineDynamicModule("Roto").DefineType("Roto.Derivado", TypeAttributes.Public, v_base).CreateType();
+            using MemoryStream v_ensamblado = new MemoryStream();
+            v_roto.Save(v_ensamblado);
+            return Assembly.Load(v_ensamblado.ToArray());
+        });
+
         [Fact]
         public void ElContenedorDeModulosExportaLosModulosDeLosEnsambladosCargados()
         {
+            _ = EnsambladoRoto.Value;
             using ServiceProvider v_proveedor = new ServiceCollection().IncluyeContenedorDeModulos().BuildServiceProvider();
 
             Assert.Contains(v_proveedor.GetRequiredService<CompositionHost>().GetExports<IModulo>(), m => m is ModuloDePrueba);
@@ -101,6 +117,17 @@ namespace Dalrazo.ComunesApi.Tests
         }
 
         [Fact]
+        public void LosFicherosIncrustadosSeBuscanAunqueUnEnsambladoCargadoNoPuedaCargarSusTipos()
+        {
+            _ = EnsambladoRoto.Value;
+            var v_entorno = WebApplication.CreateBuilder().Environment;
+
+            v_entorno.UsaFicherosEstaticosIncrustados<IStaticFileLib>();
+
+            Assert.True(v_entorno.WebRootFileProvider.GetFileInfo("js/spyswaui.js").Exists);
+        }
+
+        [Fact]
         public void ElParametroIDbConnectionSeDocumentaComoLaCabeceraSsid()
         {
             ApiDescription v_descripcion = new ApiDescription { ActionDescriptor = new ActionDescriptor { Parameters = new[] { new ParameterDescriptor { Name = "conexion", ParameterType = typeof(IDbConnection) } } } };
@@ -127,6 +154,8 @@ namespace Dalrazo.ComunesApi.Tests
             Assert.Equal("{\"a\":1,\"b\":5000000000,\"c\":2.5,\"d\":\"2024-01-02T03:04:05\",\"e\":[true,null,\"x\"],\"f\":{\"g\":false}}", JsonSerializer.Serialize<object>(v_leido, v_opciones));
             Assert.Equal("{\"Lista\":[1,\"dos\"],\"Mapa\":{\"k\":\"v\"},\"Estado\":3}",
                 JsonSerializer.Serialize<object>(new { Lista = new List<object> { 1, "dos" }, Mapa = new Dictionary<string, string> { ["k"] = "v" }, Estado = EstadoDeTarea.Fallida }, v_opciones));
+            Assert.Equal("{\"Id\":\"0f8fad5b-d9cb-469f-a165-70867728950e\",\"Duracion\":\"01:02:03\",\"Momento\":\"2024-01-02T03:04:05+01:00\"}",
+                JsonSerializer.Serialize<object>(new { Id = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), Duracion = new TimeSpan(1, 2, 3), Momento = new DateTimeOffset(2024, 1, 2, 3, 4, 5, TimeSpan.FromHours(1)) }, v_opciones));
         }
     }
 }

@@ -4,6 +4,7 @@ using Dalrazo.ComunesApi.Configuracion;
 using Dalrazo.ComunesApi.Excepciones;
 using Dalrazo.ComunesApi.Modelos;
 using Dalrazo.ComunesApi.Servicios;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
@@ -112,9 +113,13 @@ namespace Dalrazo.ComunesApi.Tests
         public async Task UnaTareaQueFallaGuardaSuErrorSegunSuModo(string p_servicio, Exception p_excepcion, Guardado p_guardado, EstadoDeTarea p_estado, string p_codigo, bool p_borrada)
         {
             using IHost v_anfitrion = p_servicio == nameof(ServicioDeTareasEnParalelo) ? Anfitrion<ServicioDeTareasEnParalelo>() : Anfitrion<ServicioDeTareasEncoladasIlimitadas>();
+            IHttpContextAccessor v_accesor = v_anfitrion.Services.GetRequiredService<IHttpContextAccessor>();
+            HttpContext v_peticion = v_accesor.HttpContext;
 
             Tarea<string, string> v_tarea = v_anfitrion.Services.GetRequiredService<IServicioDeTareas>().EjecutaTarea<string, string>("falla", "datos",
                 (Func<CancellationToken, ValueTask<string>>)(async p_token => { await Task.Yield(); throw p_excepcion; }), p_guardado);
+
+            Assert.Same(v_peticion, v_accesor.HttpContext);
 
             JsonElement v_ultima = (await Actualizaciones(v_tarea.Cod, p_estado)).Last();
             Assert.Equal(p_estado == EstadoDeTarea.Fallida && p_codigo == "00" ? null : "parcial", v_ultima.GetProperty("Resultado").GetString());

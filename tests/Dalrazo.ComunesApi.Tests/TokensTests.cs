@@ -2,6 +2,7 @@ using System.Security.Claims;
 using Dalrazo.ComunesApi.Configuracion;
 using Dalrazo.ComunesApi.Modelos;
 using Dalrazo.ComunesApi.Servicios;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Options;
 using Xunit;
 
@@ -49,6 +50,21 @@ namespace Dalrazo.ComunesApi.Tests
             Assert.Equal(new[] { "LEER", "ESCRIBIR" }, v_refrescada.FindAll("permission").Select(c => c.Value));
             Assert.False(v_tokens.TokenHaCaducado(v_refrescada));
             Assert.True(v_tokens.TokenHaCaducado(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("exp", "1000") }))));
+        }
+
+        [Fact]
+        public void LasPoliticasDePermisosPedidasALaVezSeGuardanTodas()
+        {
+            AuthorizationOptions v_opciones = new AuthorizationOptions();
+            ProveedorDePoliticaDePermisos v_proveedor = new ProveedorDePoliticaDePermisos(Options.Create(new OpcionesDeJwt { Emisor = "pruebas" }), Options.Create(v_opciones), null);
+            string[] v_permisos = Enumerable.Range(0, 20000).Select(i => "PERMISO" + i).ToArray();
+
+            Task.WaitAll(Enumerable.Range(0, 8).Select(h => Task.Factory.StartNew(() =>
+            {
+                for (int i = h; i < v_permisos.Length; i += 8) v_proveedor.GetPolicyAsync(v_permisos[i]).Wait();
+            }, TaskCreationOptions.LongRunning)).ToArray());
+
+            Assert.All(v_permisos, p => Assert.Equal(p, ((PermisoDeAutorizacion)Assert.Single(v_opciones.GetPolicy(p).Requirements)).Permisos));
         }
     }
 }

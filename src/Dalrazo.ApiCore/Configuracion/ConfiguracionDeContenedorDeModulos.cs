@@ -54,6 +54,10 @@ catch (ReflectionTypeLoadException v_ex)
 {
 v_tiposExportados = v_ex.Types;
 }
+catch (FileNotFoundException)
+{
+v_tiposExportados = null;
+}
 if (v_tiposExportados != null)
 {
 var v_tieneAlgunT = v_tiposExportados.Any(p_tipo => typeof(T) != p_tipo && typeof(T).IsAssignableFrom(p_tipo));

@@ -50,7 +50,17 @@ if (p_cargaEnsamblados)
 {
 AssembliesTools.LoadAllAssemblies();
 }
-var v_tiposDeImplementacionDeBase = GetAllTypesImplementingInterfaceT<T>(AppDomain.CurrentDomain.GetAssemblies().SelectMany(s => s.GetTypes()));
+var v_tiposDeImplementacionDeBase = GetAllTypesImplementingInterfaceT<T>(AppDomain.CurrentDomain.GetAssemblies().SelectMany(s =>
+{
+try
+{
+return s.GetTypes();
+}
+catch (ReflectionTypeLoadException v_ex)
+{
+return v_ex.Types;
+}
+}));
 UsaFicherosEstaticosIncrustados(p_entorno, v_tiposDeImplementacionDeBase.ToArray());
 }
 

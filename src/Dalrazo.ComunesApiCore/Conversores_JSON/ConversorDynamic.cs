@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -132,6 +133,9 @@ namespace Dalrazo.ComunesApi.Conversores
                         Enum valorEnum = val;
                         JsonSerializer.Serialize(p_escritor, valorEnum, valorEnum.GetType(), p_opciones);
                         break;
+                    case Guid or TimeSpan or DateTimeOffset:
+                        JsonSerializer.Serialize(p_escritor, p_valor, p_valor.GetType(), p_opciones);
+                        break;
                     case bool val:
                         bool valorBool = val;
                         ((JsonConverter<bool>)p_opciones.GetConverter(typeof(bool))).Write(p_escritor, valorBool, p_opciones);
@@ -206,8 +210,8 @@ namespace Dalrazo.ComunesApi.Conversores
                     default:
                         p_escritor.WriteStartObject();
                         var tipoObj = p_valor!.GetType();
-                        var propiedades = from v in tipoObj!.GetProperties() select new { v.Name, Value = v.GetValue(p_valor) };
-                        var campos = from v in tipoObj!.GetFields() select new { v.Name, Value = v.GetValue(p_valor) };
+                        var propiedades = from v in tipoObj!.GetProperties(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
+                        var campos = from v in tipoObj!.GetFields(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
                         var valores = propiedades.Concat(campos);
                         foreach (var elem in valores)
                         {

@@ -12,6 +12,7 @@ namespace Dalrazo.ComunesApi.Servicios
         readonly AuthorizationOptions opcionesDeAutorizacion;
         readonly OpcionesDeJwt opcionesDeJwt;
         readonly IConfiguration configuracion;
+        readonly SemaphoreSlim semaforo = new SemaphoreSlim(1, 1);
 
         public ProveedorDePoliticaDePermisos(IOptions<OpcionesDeJwt> p_opcionesDeJwt, IOptions<AuthorizationOptions> p_opcionesDeAutorizacion, IConfiguration p_configuracion)
         : base(p_opcionesDeAutorizacion)
@@ -25,20 +26,29 @@ namespace Dalrazo.ComunesApi.Servicios
 
         public override async Task<AuthorizationPolicy> GetPolicyAsync(string policyName)
         {
-            AuthorizationPolicy v_politica = await base.GetPolicyAsync(policyName);
-
-            if (v_politica == null)
+            // Las opciones de autorización son de toda la aplicación: sus políticas se leen y se añaden de una en una
+            await semaforo.WaitAsync();
+            try
             {
-                v_politica =
-                    new AuthorizationPolicyBuilder()
-                    .AddRequirements(new PermisoDeAutorizacion(policyName, opcionesDeJwt.Emisor))
-                    .Build()
-                ;
+                AuthorizationPolicy v_politica = await base.GetPolicyAsync(policyName);
 
-                opcionesDeAutorizacion.AddPolicy(policyName, v_politica);
+                if (v_politica == null)
+                {
+                    v_politica =
+                        new AuthorizationPolicyBuilder()
+                        .AddRequirements(new PermisoDeAutorizacion(policyName, opcionesDeJwt.Emisor))
+                        .Build()
+                    ;
+
+                    opcionesDeAutorizacion.AddPolicy(policyName, v_politica);
+                }
+
+                return v_politica;
             }
-
-            return v_politica;
+            finally
+            {
+                semaforo.Release();
+            }
         }
     }
 }

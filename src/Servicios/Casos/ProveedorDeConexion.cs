@@ -100,14 +100,23 @@ namespace Dalrazo.ComunesApi.Servicios
             catch (Exception e)
             {
                 Trace.WriteLine($"{accesorAlContextoHttp.HttpContext.Request.GetEncodedPathAndQuery()}: [{e.GetType().Name}] {e.Message}");
-                v_resultado.Dispose();
+                v_resultado?.Dispose();
 
                 throw;
             }
 
             Trace.WriteLine("Enlazado");
 
-            DespuesDeAbrirConexion(v_resultado, (TCredenciales)p_credenciales);
+            try
+            {
+                DespuesDeAbrirConexion(v_resultado, (TCredenciales)p_credenciales);
+            }
+            catch
+            {
+                v_resultado.Dispose();
+
+                throw;
+            }
 
             return v_resultado;
         }

@@ -40,18 +40,14 @@ namespace Dalrazo.ComunesApi.Servicios
 
 			/* La tarea inicial se ejecuta con el mismo usuario que lanza la peticion.
 			 */
-			var v_contextAccessor = v_proveedorDeServicios.GetRequiredService<IHttpContextAccessor>();
-			v_contextAccessor.HttpContext = new DefaultHttpContext()
-			{
-				/* Aunque parezca que sobra, contextAccesor.HttpContext puede desaparecer es este mismo metodo, ya que
-				 * se ejecuta en un 'scope' que puede desaparecer en cualquier instante, de tal modo que, por ejemplo,
-				 * si se recupera HttpContext.User.Identity.Name aqui y se utiliza dentro de la funcion, en la segunda ocasión
-				 * produce la excepción NullReferenceException ya que el scope ya ha sido barrido.
-				 *
-				 * Para evitar eso, se salva el usuario que ejecuta la tarea en la variable dentro del scope.
-				 */
-				User = contextAccesor.HttpContext.User
-			};
+			/* Aunque parezca que sobra, contextAccesor.HttpContext puede desaparecer es este mismo metodo, ya que
+			 * se ejecuta en un 'scope' que puede desaparecer en cualquier instante, de tal modo que, por ejemplo,
+			 * si se recupera HttpContext.User.Identity.Name aqui y se utiliza dentro de la funcion, en la segunda ocasión
+			 * produce la excepción NullReferenceException ya que el scope ya ha sido barrido.
+			 *
+			 * Para evitar eso, se salva el usuario que ejecuta la tarea en la variable dentro del scope.
+			 */
+			var v_usuario = contextAccesor.HttpContext.User;
 
 			var v_servicioDeEstadoDeTareas = v_proveedorDeServicios.GetRequiredService<IServicioDeEstadoDeTareas>();
 
@@ -65,11 +61,13 @@ namespace Dalrazo.ComunesApi.Servicios
 
 			try
 			{
-				v_delegadoClosure(contextAccesor.HttpContext.User, tokenDeCancelacion);
+				// Sin el contexto de la petición: la tarea pone el suyo sin quitárselo a la petición
+				using (ExecutionContext.SuppressFlow())
+					Task.Run(() => v_delegadoClosure(v_usuario, tokenDeCancelacion));
 			}
 			catch (TareaInterrumpidaException v_ex)
 			{
-				logger.LogError($"Tarea '{v_tarea.Descripcion}' interrumpida", v_ex);
+				logger.LogError(v_ex, $"Tarea '{v_tarea.Descripcion}' interrumpida");
 				if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 				{
 					v_tarea = v_servicioDeEstadoDeTareas.Actualiza(v_tarea.Cod, v_tarea.Descripcion, v_tarea.Datos, EstadoDeTarea.Interrumpida, v_tarea.Fecha_inicio, null, v_ex is TareaInterrumpidaException<TResultado> v_exParcial ? v_exParcial.ResultadoParcial : default(TResultado));
@@ -78,7 +76,7 @@ namespace Dalrazo.ComunesApi.Servicios
 			}
 			catch (TareaFallidaException v_ex)
 			{
-				logger.LogError($"Tarea '{v_tarea.Descripcion}' fallida", v_ex);
+				logger.LogError(v_ex, $"Tarea '{v_tarea.Descripcion}' fallida");
 				if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 				{
 					v_tarea = v_servicioDeEstadoDeTareas.Actualiza(v_tarea.Cod, v_tarea.Descripcion, v_tarea.Datos, EstadoDeTarea.Fallida, v_tarea.Fecha_inicio, DateTime.UtcNow, v_ex is TareaFallidaException<TResultado> v_exParcial ? v_exParcial.ResultadoParcial : default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = v_ex.CodigoDeError, Detalle = v_ex.StackTrace });
@@ -87,7 +85,7 @@ namespace Dalrazo.ComunesApi.Servicios
 			}
 			catch (Exception v_ex)
 			{
-				logger.LogError($"Tarea '{v_tarea.Descripcion}' fallida", v_ex);
+				logger.LogError(v_ex, $"Tarea '{v_tarea.Descripcion}' fallida");
 				if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 				{
 					v_tarea = v_servicioDeEstadoDeTareas.Actualiza(v_tarea.Cod, v_tarea.Descripcion, v_tarea.Datos, EstadoDeTarea.Fallida, v_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = "00", Detalle = v_ex.StackTrace });
@@ -147,7 +145,7 @@ namespace Dalrazo.ComunesApi.Servicios
 				}
 				catch (TareaInterrumpidaException v_ex)
 				{
-					logger.LogError($"Tarea '{p_tarea.Descripcion}' interrumpida", v_ex);
+					logger.LogError(v_ex, $"Tarea '{p_tarea.Descripcion}' interrumpida");
 					if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 					{
 						var v_exParcial = v_ex as TareaInterrumpidaException<TResultado>;
@@ -157,7 +155,7 @@ namespace Dalrazo.ComunesApi.Servicios
 				}
 				catch (TareaFallidaException v_ex)
 				{
-					logger.LogError($"Tarea '{p_tarea.Descripcion}' fallida", v_ex);
+					logger.LogError(v_ex, $"Tarea '{p_tarea.Descripcion}' fallida");
 					if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 					{
 						var v_exParcial = v_ex as TareaFallidaException<TResultado>;
@@ -167,7 +165,7 @@ namespace Dalrazo.ComunesApi.Servicios
 				}
 				catch (Exception v_ex)
 				{
-					logger.LogError($"Tarea '{p_tarea.Descripcion}' fallida", v_ex);
+					logger.LogError(v_ex, $"Tarea '{p_tarea.Descripcion}' fallida");
 					if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 					{
 						p_tarea = v_servicioDeEstadoDeTareas.Actualiza(p_tarea.Cod, p_tarea.Descripcion, p_tarea.Datos, EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = "00", Detalle = v_ex.StackTrace });

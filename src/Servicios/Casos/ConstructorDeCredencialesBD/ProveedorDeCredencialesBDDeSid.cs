@@ -80,7 +80,7 @@ namespace Dalrazo.ComunesApi.Servicios
                 }
                 else if (v_indice == p_elemento.Length - 1)
                 {
-                    v_atributo = p_elemento[..(v_indice - 1)];
+                    v_atributo = p_elemento[..v_indice];
                     v_valor = null;
                 }
                 else
@@ -95,8 +95,8 @@ namespace Dalrazo.ComunesApi.Servicios
                 object? v_posibleValor = ObtenerValor(v_atributo);
                 if (v_posibleValor is not string v_cadenaValor)
                 {
-                    v_atributo = "";
                     v_valor = v_atributo;
+                    v_atributo = "";
                 }
                 else
                 {

@@ -36,8 +36,8 @@ namespace Dalrazo.ComunesApi.Servicios {
       return PeticionRest.Invoca(p_metodo, p_uri
           , new Dictionary<string, string>(p_cabeceras)
           {
-            { "content-type", "application/json" },
-            { "Authorization", "Bearer " + (p_tokenDeAccesoForzado ?? GeneraTokenDeAcceso()) }
+            ["content-type"] = "application/json",
+            ["Authorization"] = "Bearer " + (p_tokenDeAccesoForzado ?? GeneraTokenDeAcceso())
           }
           , p_cuerpo);
     }

@@ -59,12 +59,6 @@ namespace Dalrazo.ComunesApi.Servicios {
 
       using IServiceScope v_scope = proveedorDeServicios.CreateScope();
       IServiceProvider v_proveedorDeServicios = v_scope.ServiceProvider;
-      //el http context se pierde rápidamente en este punto, heredamos el user
-      IHttpContextAccessor v_contextAccessor = v_proveedorDeServicios.GetRequiredService<IHttpContextAccessor>();
-      v_contextAccessor.HttpContext = new DefaultHttpContext()
-      {
-        User = contextAccesor.HttpContext.User
-      };
 
       IServicioDeEstadoDeTareas v_servicioDeEstadoDeTareas = v_proveedorDeServicios.GetRequiredService<IServicioDeEstadoDeTareas>();
       var v_tarea = v_servicioDeEstadoDeTareas.Crea<D, R>(p_descripcion,  p_datos,EstadoDeTarea.Pendiente, default, default, default, null);
