@@ -53,16 +53,16 @@ namespace Dalrazo.ComunesApi.Tests
         }
 
         [Fact]
-        public void LasPoliticasDePermisosPedidasALaVezSeGuardanTodas()
+        public async Task LasPoliticasDePermisosPedidasALaVezSeGuardanTodas()
         {
             AuthorizationOptions v_opciones = new AuthorizationOptions();
             ProveedorDePoliticaDePermisos v_proveedor = new ProveedorDePoliticaDePermisos(Options.Create(new OpcionesDeJwt { Emisor = "pruebas" }), Options.Create(v_opciones), null);
             string[] v_permisos = Enumerable.Range(0, 20000).Select(i => "PERMISO" + i).ToArray();
 
-            Task.WaitAll(Enumerable.Range(0, 8).Select(h => Task.Factory.StartNew(() =>
+            await Task.WhenAll(Enumerable.Range(0, 8).Select(h => Task.Factory.StartNew(() =>
             {
                 for (int i = h; i < v_permisos.Length; i += 8) v_proveedor.GetPolicyAsync(v_permisos[i]).Wait();
-            }, TaskCreationOptions.LongRunning)).ToArray());
+            }, TaskCreationOptions.LongRunning)));
 
             Assert.All(v_permisos, p => Assert.Equal(p, ((PermisoDeAutorizacion)Assert.Single(v_opciones.GetPolicy(p).Requirements)).Permisos));
         }
