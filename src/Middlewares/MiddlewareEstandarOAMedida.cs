@@ -158,7 +158,7 @@ namespace Dalrazo.ComunesApi.Middlewares
                     && (e.Metadata.GetMetadata<IHttpMethodMetadata>() is not IHttpMethodMetadata v_metodos || v_metodos.HttpMethods.Count == 0
                         || v_metodos.HttpMethods.Contains(p_metodo, StringComparer.OrdinalIgnoreCase)))
                 .OrderBy(c => c.Order)
-                .ThenBy(c => RoutePrecedence.ComputeInbound(TemplateParser.Parse(c.RoutePattern.RawText)))
+                .ThenBy(c => c.RoutePattern.InboundPrecedence)
                 .FirstOrDefault();
         }
     }
