@@ -124,4 +124,18 @@ namespace Dalrazo.ComunesApi.Servicios
         protected virtual void DespuesDeAbrirConexion(IDbConnection p_conexion, TCredenciales p_credenciales)
         { }
     }
+
+    public class ProveedorDeConexion : ProveedorDeConexion<ICredencialesBD>
+    {
+        public ProveedorDeConexion
+        (
+            IHttpContextAccessor p_accesorAlContextoHttp,
+            IProveedorDeCredencialesBD<ICredencialesBD> p_constructorDeCredenciales,
+            IEnumerable<IConstructorDeCadenaConexion> p_constructoresDeCadenaConexion,
+            IEnumerable<IConstructorDeConexion> p_constructoresDeConexion,
+            IOptions<OpcionesDeBd> p_opcionesDeConexionBd
+        )
+        : base(p_accesorAlContextoHttp, p_constructorDeCredenciales, p_constructoresDeCadenaConexion, p_constructoresDeConexion, p_opcionesDeConexionBd)
+        { }
+    }
 }
