@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace Dalrazo.ComunesApi.Servicios
 {
-    [Controlador("OraManagedDA")]
+    [Controlador(ControladorAttribute.OraManagedDA)]
     public class ConstructorDeCadenaConexionOracleManagedDA : IConstructorDeCadenaConexion
     {
         readonly OpcionesDeBd opcionesDeConexionBd;
@@ -22,7 +22,7 @@ namespace Dalrazo.ComunesApi.Servicios
 
             OracleConfiguration.AddOracleTypesDeserialization();
 
-            foreach (var b in opcionesDeConexionBd.Permitidas.Where(b => b.Value.Controlador.Equals("OraManagedDA", StringComparison.OrdinalIgnoreCase)))
+            foreach (var b in opcionesDeConexionBd.Permitidas.Where(b => b.Value.Controlador.Equals(ControladorAttribute.OraManagedDA, StringComparison.OrdinalIgnoreCase)))
             {
                 string v_etiqueta = b.Key;
 

@@ -7,7 +7,7 @@ using System.Diagnostics;
 
 namespace Dalrazo.ComunesApi.Servicios
 {
-    [Controlador("OraManagedDA")]
+    [Controlador(ControladorAttribute.OraManagedDA)]
     public class ConstructorDeConexionOracleManagedDA : IConstructorDeConexion
     {
         public IDbConnection CreaConexion(string p_cadenaConexion)

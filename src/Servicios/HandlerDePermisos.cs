@@ -14,7 +14,7 @@ namespace Dalrazo.ComunesApi.Servicios
                 p_permiso.Permisos
                 .Split(",", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-            if (p_contexto.User.Claims.Any(c => c.Type == "permission" && c.Issuer == p_permiso.Emisor && permisos.Contains(c.Value)))
+            if (p_contexto.User.Claims.Any(c => c.Type == ServicioDeTokens.TIPO_CLAIM_PERMISO && c.Issuer == p_permiso.Emisor && permisos.Contains(c.Value)))
                 p_contexto.Succeed(p_permiso);
 
             return Task.CompletedTask;

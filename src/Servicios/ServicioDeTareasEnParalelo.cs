@@ -88,7 +88,7 @@ namespace Dalrazo.ComunesApi.Servicios
 				logger.LogError(v_ex, $"Tarea '{v_tarea.Descripcion}' fallida");
 				if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 				{
-					v_tarea = v_servicioDeEstadoDeTareas.Actualiza(v_tarea.Cod, v_tarea.Descripcion, v_tarea.Datos, EstadoDeTarea.Fallida, v_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = "00", Detalle = v_ex.StackTrace });
+					v_tarea = v_servicioDeEstadoDeTareas.Actualiza(v_tarea.Cod, v_tarea.Descripcion, v_tarea.Datos, EstadoDeTarea.Fallida, v_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = TareaFallidaException.ErrorInesperado, Detalle = v_ex.StackTrace });
 				}
 				throw;
 			}
@@ -168,7 +168,7 @@ namespace Dalrazo.ComunesApi.Servicios
 					logger.LogError(v_ex, $"Tarea '{p_tarea.Descripcion}' fallida");
 					if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
 					{
-						p_tarea = v_servicioDeEstadoDeTareas.Actualiza(p_tarea.Cod, p_tarea.Descripcion, p_tarea.Datos, EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = "00", Detalle = v_ex.StackTrace });
+						p_tarea = v_servicioDeEstadoDeTareas.Actualiza(p_tarea.Cod, p_tarea.Descripcion, p_tarea.Datos, EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow, default(TResultado), new ErrorDeTarea { Mensaje = v_ex.Message, Codigo = TareaFallidaException.ErrorInesperado, Detalle = v_ex.StackTrace });
 					}
 					throw;
 				}

@@ -176,7 +176,7 @@ namespace Dalrazo.ComunesApi.Servicios {
           if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
           {
             p_tarea = v_servicioDeEstadoDeTareas.Actualiza<D, R>(p_tarea.Cod, p_tarea.Descripcion, p_tarea.Datos,
-              EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow, default, new ErrorDeTarea() { Mensaje = v_ex.Message, Codigo = "00", Detalle = v_ex.StackTrace });
+              EstadoDeTarea.Fallida, p_tarea.Fecha_inicio, DateTime.UtcNow, default, new ErrorDeTarea() { Mensaje = v_ex.Message, Codigo = TareaFallidaException.ErrorInesperado, Detalle = v_ex.StackTrace });
           }
 
           throw;

@@ -18,8 +18,7 @@ namespace Dalrazo.ComunesApi.Servicios
 		public virtual DateTime DeterminaExpiracionDelToken(ClaimsPrincipal p_token)
 		{
 			var v_expiracion = long.Parse(p_token.FindFirstValue(JwtRegisteredClaimNames.Exp));
-			var v_datetime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(v_expiracion);
-			return v_datetime;
+			return DateTime.UnixEpoch.AddSeconds(v_expiracion);
 		}
 
 		public virtual string GeneraToken(string p_llave, TimeSpan p_tiempoDeVida, params (string tipo, string valor)[] p_reivindicaciones)
