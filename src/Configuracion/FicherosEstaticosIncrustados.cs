@@ -45,7 +45,6 @@ p_tipo => v_tipoDestino.IsAssignableFrom(p_tipo)
 
 public static void UsaFicherosEstaticosIncrustados<T>(this IWebHostEnvironment p_entorno, bool p_cargaEnsamblados = true)
 {
-var v_tipoBase = typeof(T);
 if (p_cargaEnsamblados)
 {
 AssembliesTools.LoadAllAssemblies();

@@ -14,14 +14,12 @@ namespace Dalrazo.ComunesApi.Conversores
         {
             SaltaComentarios(ref p_lector);
 
-            Object valor = LeeValor(ref p_lector, "");
-
-            return valor;
+            return LeeValor(ref p_lector, "");
         }
 
         private static bool SiguienteToken(ref Utf8JsonReader p_lector)
         {
-            if (!(p_lector.Read())) return false;
+            if (!p_lector.Read()) return false;
 
             return SaltaComentarios(ref p_lector);
         }
@@ -29,7 +27,7 @@ namespace Dalrazo.ComunesApi.Conversores
         private static bool SaltaComentarios(ref Utf8JsonReader p_lector)
         {
             while (p_lector.TokenType == JsonTokenType.Comment)
-                if (!(p_lector.Read()))
+                if (!p_lector.Read())
                     return false;
             return true;
         }
@@ -46,28 +44,23 @@ namespace Dalrazo.ComunesApi.Conversores
                     return false;
                 case JsonTokenType.Number:
                     {
-                        int valI;
-                        if (p_lector.TryGetInt32(out valI))
+                        if (p_lector.TryGetInt32(out int valI))
                         {
                             return valI;
                         }
-                        long valL;
-                        if (p_lector.TryGetInt64(out valL))
+                        if (p_lector.TryGetInt64(out long valL))
                         {
                             return valL;
                         }
-                        double valD = p_lector.GetDouble();
-                        return valD;
+                        return p_lector.GetDouble();
                     }
                 case JsonTokenType.String:
                     {
-                        DateTime fecha;
-                        if (p_lector.TryGetDateTime(out fecha))
+                        if (p_lector.TryGetDateTime(out DateTime fecha))
                         {
                             return fecha;
                         }
-                        String valString = p_lector.GetString();
-                        return valString;
+                        return p_lector.GetString();
                     }
                 case JsonTokenType.StartObject:
                     return LeeObjeto(ref p_lector, p_ruta);
@@ -92,7 +85,7 @@ namespace Dalrazo.ComunesApi.Conversores
 
                 SiguienteToken(ref p_lector);
                 Object valor = LeeValor(ref p_lector, p_ruta + "/" + nombre);
-                if (!(obj.TryAdd(nombre, valor)))
+                if (!obj.TryAdd(nombre, valor))
                     throw new JsonException();
 
                 SiguienteToken(ref p_lector);
@@ -130,50 +123,39 @@ namespace Dalrazo.ComunesApi.Conversores
                 switch (p_valor)
                 {
                     case Enum val:
-                        Enum valorEnum = val;
-                        JsonSerializer.Serialize(p_escritor, valorEnum, valorEnum.GetType(), p_opciones);
+                        JsonSerializer.Serialize(p_escritor, val, val.GetType(), p_opciones);
                         break;
                     case Guid or TimeSpan or DateTimeOffset:
                         JsonSerializer.Serialize(p_escritor, p_valor, p_valor.GetType(), p_opciones);
                         break;
                     case bool val:
-                        bool valorBool = val;
-                        ((JsonConverter<bool>)p_opciones.GetConverter(typeof(bool))).Write(p_escritor, valorBool, p_opciones);
+                        ((JsonConverter<bool>)p_opciones.GetConverter(typeof(bool))).Write(p_escritor, val, p_opciones);
                         break;
                     case String val:
-                        String valorString = val;
-                        ((JsonConverter<String>)p_opciones.GetConverter(typeof(String))).Write(p_escritor, valorString, p_opciones);
+                        ((JsonConverter<String>)p_opciones.GetConverter(typeof(String))).Write(p_escritor, val, p_opciones);
                         break;
                     case short val:
-                        short valorShort = val;
-                        ((JsonConverter<short>)p_opciones.GetConverter(typeof(short))).Write(p_escritor, valorShort, p_opciones);
+                        ((JsonConverter<short>)p_opciones.GetConverter(typeof(short))).Write(p_escritor, val, p_opciones);
                         break;
                     case int val:
-                        int valorInt = val;
-                        ((JsonConverter<int>)p_opciones.GetConverter(typeof(int))).Write(p_escritor, valorInt, p_opciones);
+                        ((JsonConverter<int>)p_opciones.GetConverter(typeof(int))).Write(p_escritor, val, p_opciones);
                         break;
                     case long val:
-                        long valorLong = val;
-                        ((JsonConverter<long>)p_opciones.GetConverter(typeof(long))).Write(p_escritor, valorLong, p_opciones);
+                        ((JsonConverter<long>)p_opciones.GetConverter(typeof(long))).Write(p_escritor, val, p_opciones);
                         break;
                     case float val:
-                        float valorFloat = val;
-                        ((JsonConverter<float>)p_opciones.GetConverter(typeof(float))).Write(p_escritor, valorFloat, p_opciones);
+                        ((JsonConverter<float>)p_opciones.GetConverter(typeof(float))).Write(p_escritor, val, p_opciones);
                         break;
                     case double val:
-                        double valorDouble = val;
-                        ((JsonConverter<double>)p_opciones.GetConverter(typeof(double))).Write(p_escritor, valorDouble, p_opciones);
+                        ((JsonConverter<double>)p_opciones.GetConverter(typeof(double))).Write(p_escritor, val, p_opciones);
                         break;
                     case decimal val:
-                        decimal valorDecimal = val;
-                        ((JsonConverter<decimal>)p_opciones.GetConverter(typeof(decimal))).Write(p_escritor, valorDecimal, p_opciones);
+                        ((JsonConverter<decimal>)p_opciones.GetConverter(typeof(decimal))).Write(p_escritor, val, p_opciones);
                         break;
                     case DateTime val:
-                        DateTime valorFecha = val;
-                        ((JsonConverter<DateTime>)p_opciones.GetConverter(typeof(DateTime))).Write(p_escritor, valorFecha, p_opciones);
+                        ((JsonConverter<DateTime>)p_opciones.GetConverter(typeof(DateTime))).Write(p_escritor, val, p_opciones);
                         break;
-                    case System.Collections.IEnumerable val when val is not ExpandoObject:
-                        System.Collections.IEnumerable lista = val;
+                    case System.Collections.IEnumerable lista when lista is not ExpandoObject:
                         var tipoLista = lista.GetType();
                         if (tipoLista.IsGenericType && tipoLista.GetGenericTypeDefinition() == typeof(Dictionary<,>))
                         {
@@ -197,8 +179,7 @@ namespace Dalrazo.ComunesApi.Conversores
                             p_escritor.WriteEndArray();
                         }
                         break;
-                    case ExpandoObject val:
-                        ExpandoObject objExpando = val;
+                    case ExpandoObject objExpando:
                         p_escritor.WriteStartObject();
                         foreach (KeyValuePair<String, Object> par in objExpando)
                         {
@@ -209,9 +190,9 @@ namespace Dalrazo.ComunesApi.Conversores
                         break;
                     default:
                         p_escritor.WriteStartObject();
-                        var tipoObj = p_valor!.GetType();
-                        var propiedades = from v in tipoObj!.GetProperties(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
-                        var campos = from v in tipoObj!.GetFields(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
+                        var tipoObj = p_valor.GetType();
+                        var propiedades = from v in tipoObj.GetProperties(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
+                        var campos = from v in tipoObj.GetFields(BindingFlags.Public | BindingFlags.Instance) select new { v.Name, Value = v.GetValue(p_valor) };
                         var valores = propiedades.Concat(campos);
                         foreach (var elem in valores)
                         {

@@ -51,15 +51,15 @@ namespace Dalrazo.ComunesApi.Documentacion
 				return;
 			}
 
-			if (p_operacion.Responses.Any(r => r.Key == 401.ToString()) == false)
+			if (p_operacion.Responses.Any(r => r.Key == "401") == false)
 			{
-				p_operacion.Responses.Add(401.ToString(),
+				p_operacion.Responses.Add("401",
 					new OpenApiResponse { Description = "No autorizado" });
 			}
 
-			if (p_operacion.Responses.Any(r => r.Key == 403.ToString()) == false)
+			if (p_operacion.Responses.Any(r => r.Key == "403") == false)
 			{
-				p_operacion.Responses.Add(403.ToString(),
+				p_operacion.Responses.Add("403",
 					new OpenApiResponse { Description = "Prohibido" });
 			}
 

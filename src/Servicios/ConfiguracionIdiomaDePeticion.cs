@@ -12,9 +12,7 @@ namespace Dalrazo.ComunesApi.Servicios
         {
             p_servicios.AddScoped<IdiomaDePeticion>((p_proveedorDeServicios) =>
             {
-                var valoresUrl = CultureInfo.CurrentUICulture;
-
-                return new IdiomaDePeticion(valoresUrl);
+                return new IdiomaDePeticion(CultureInfo.CurrentUICulture);
             });
         }
     }

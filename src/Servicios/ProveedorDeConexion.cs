@@ -52,12 +52,6 @@ namespace Dalrazo.ComunesApi.Servicios
             Dictionary<string, OpcionesDeBd.OpcionesDeConexionBd> v_opciones = new Dictionary<string, OpcionesDeBd.OpcionesDeConexionBd>(opcionesDeConexionBd.Permitidas, StringComparer.OrdinalIgnoreCase);
 
             // proveedor de bd
-
-            var v_par =
-                opcionesDeConexionBd.Permitidas
-                    .FirstOrDefault(
-                        b => b.Key.Equals(p_credenciales.BaseDeDatos, StringComparison.OrdinalIgnoreCase));
-
             if (!v_opciones.TryGetValue(p_credenciales.BaseDeDatos, out OpcionesDeBd.OpcionesDeConexionBd v_opcionesBd))
                 throw new UnauthorizedAccessException($"No permitido; conexión denegada ({p_credenciales.Usuario}@{p_credenciales.BaseDeDatos})");
 

@@ -93,7 +93,7 @@ namespace Dalrazo.ComunesApi.Servicios
             if (!string.IsNullOrEmpty(v_atributo) && v_valor == null)
             {
                 object? v_posibleValor = ObtenerValor(v_atributo);
-                if (v_posibleValor is not string v_cadenaValor)
+                if (v_posibleValor is not string)
                 {
                     v_valor = v_atributo;
                     v_atributo = "";
@@ -119,8 +119,7 @@ namespace Dalrazo.ComunesApi.Servicios
             if (v_valor == null)
                 return new KeyValuePair<string, object>(v_atributo, null);
 
-            object v_textoValor = ObtenerValor(v_valor);
-            return new KeyValuePair<string, object>(v_atributo, v_textoValor);
+            return new KeyValuePair<string, object>(v_atributo, ObtenerValor(v_valor));
         }
 
         private static object ObtenerValor(string p_textoValor)

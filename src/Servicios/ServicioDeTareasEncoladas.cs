@@ -128,8 +128,7 @@ namespace Dalrazo.ComunesApi.Servicios {
           }).ToArray();
           var v_delegado = p_delegado.DynamicInvoke(v_parametros);
           //Aunque pueda parecer paradójico es el camino más fiable y limpio
-          var v_ttask = (ValueTask<R>)v_delegado;
-          R v_resultado = await v_ttask;
+          R v_resultado = await (ValueTask<R>)v_delegado;
 
           if (p_guardado != IServicioDeTareas.Guardado.SinGuardado)
           {
