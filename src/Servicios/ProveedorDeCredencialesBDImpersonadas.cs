@@ -10,18 +10,18 @@ namespace Dalrazo.ComunesApi.Servicios
 {
     public class ProveedorDeCredencialesBDImpersonadas : IProveedorDeCredencialesBD<ICredencialesBD>
     {
-        readonly OpcionesDeCredencialesBDImpersonadas opcionesDeSid;
+        readonly OpcionesDeCredencialesBDImpersonadas opcionesDeCredenciales;
 
-        public ProveedorDeCredencialesBDImpersonadas(IOptions<OpcionesDeCredencialesBDImpersonadas> p_opcionesDeSid)
+        public ProveedorDeCredencialesBDImpersonadas(IOptions<OpcionesDeCredencialesBDImpersonadas> p_opcionesDeCredenciales)
         {
-            opcionesDeSid = p_opcionesDeSid.Value;
+            opcionesDeCredenciales = p_opcionesDeCredenciales.Value;
         }
 
         public ICredencialesBD? DameCredencialesBD()
         {
             Regex v_decodificadorOracle = new Regex("^(?<Usuario>[^/]*)/(?<Password>[^@]*)@(?<Bd>[\\w\\W]*)$");
 
-            Match v_coincidencia = v_decodificadorOracle.Match(opcionesDeSid.Uid);
+            Match v_coincidencia = v_decodificadorOracle.Match(opcionesDeCredenciales.Uid);
             if (!v_coincidencia.Success)
             {
                 return new CredencialesBD();

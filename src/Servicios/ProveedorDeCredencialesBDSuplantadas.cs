@@ -10,16 +10,16 @@ namespace Dalrazo.ComunesApi.Servicios
     public class ProveedorDeCredencialesBDSuplantadas
     : IProveedorDeCredencialesBD<ICredencialesBDSuplantadas>
     {
-        readonly OpcionesDeCredencialesBDSuplantadas opcionesDeConexionBd;
+        readonly OpcionesDeCredencialesBDSuplantadas opcionesDeCredenciales;
         readonly IProveedorDeCredencialesBD<ICredencialesBD> proveedorBase;
 
         public ProveedorDeCredencialesBDSuplantadas
         (
             IProveedorDeCredencialesBD<ICredencialesBD> p_proveedorBase,
-            IOptions<OpcionesDeCredencialesBDSuplantadas> p_opcionesDeConexionBd
+            IOptions<OpcionesDeCredencialesBDSuplantadas> p_opcionesDeCredenciales
         )
         {
-            opcionesDeConexionBd = p_opcionesDeConexionBd.Value;
+            opcionesDeCredenciales = p_opcionesDeCredenciales.Value;
             proveedorBase = p_proveedorBase;
         }
 
@@ -34,7 +34,7 @@ namespace Dalrazo.ComunesApi.Servicios
             string v_bd = v_credencialesBase.BaseDeDatos;
 
             string? v_usuarioSuplantado, v_passwordSuplantado;
-            if (opcionesDeConexionBd.Suplantadores.TryGetValue(v_bd, out string v_cadenaSuplantadora))
+            if (opcionesDeCredenciales.Suplantadores.TryGetValue(v_bd, out string v_cadenaSuplantadora))
             {
                 v_usuarioSuplantado = v_usuario;
                 v_passwordSuplantado = v_password;
