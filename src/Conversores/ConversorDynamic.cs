@@ -122,10 +122,7 @@ namespace Dalrazo.ComunesApi.Conversores
             {
                 switch (p_valor)
                 {
-                    case Enum val:
-                        JsonSerializer.Serialize(p_escritor, val, val.GetType(), p_opciones);
-                        break;
-                    case Guid or TimeSpan or DateTimeOffset:
+                    case Enum or Guid or TimeSpan or DateTimeOffset:
                         JsonSerializer.Serialize(p_escritor, p_valor, p_valor.GetType(), p_opciones);
                         break;
                     case bool val:
